@@ -60,7 +60,7 @@ public sealed class SignalMessage
 /// <summary>Control event body (viewer -> host). Coordinates are normalized 0..1.</summary>
 public sealed class ControlEvent
 {
-    public string A { get; set; } = ""; // action: "mouse" | "wheel" | "key"
+    public string A { get; set; } = ""; // action: "move" | "down" | "up" | "scroll" | "key"
     public double X { get; set; }
     public double Y { get; set; }
     public string? Button { get; set; } // left | right | middle | none

@@ -65,8 +65,9 @@ public sealed class RelayClient : IDisposable
 
     private async Task SendAsync(byte[] data, WebSocketMessageType type)
     {
-        await _sendLock.WaitAsync();
-        try { if (_ws is { State: WebSocketState.Open } ws) await ws.SendAsync(data, type, true, CancellationToken.None); }
+        // ConfigureAwait(false): callers on the UI thread may wait on this task (Shutdown).
+        await _sendLock.WaitAsync().ConfigureAwait(false);
+        try { if (_ws is { State: WebSocketState.Open } ws) await ws.SendAsync(data, type, true, CancellationToken.None).ConfigureAwait(false); }
         finally { _sendLock.Release(); }
     }
 
@@ -75,7 +76,7 @@ public sealed class RelayClient : IDisposable
         var ws = _ws;
         _ws = null;
         if (ws == null) return;
-        try { await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None); } catch { }
+        try { await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).ConfigureAwait(false); } catch { }
         ws.Dispose();
     }
 
