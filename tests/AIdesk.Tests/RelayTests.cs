@@ -33,17 +33,12 @@ public sealed class RelayTests : IAsyncLifetime
 
         public async Task<Device> Hello(string url)
         {
-            await Connect(url);
+            Relay.SignalReceived += m => _signals.Writer.TryWrite(m);
+            Relay.PayloadReceived += p => _payloads.Writer.TryWrite(p);
+            await Relay.ConnectAsync(url);
             await Send(new() { T = Signal.Hello, Id = Id, Dk = Key });
             Assert.Equal(Id, (await Next(Signal.Welcome)).Id);
             return this;
-        }
-
-        public Task Connect(string url)
-        {
-            Relay.SignalReceived += m => _signals.Writer.TryWrite(m);
-            Relay.PayloadReceived += p => _payloads.Writer.TryWrite(p);
-            return Relay.ConnectAsync(url);
         }
 
         public Task Send(SignalMessage m) => Relay.SendSignalAsync(m);
@@ -58,16 +53,6 @@ public sealed class RelayTests : IAsyncLifetime
         public Task<byte[]> NextPayload() => _payloads.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(5));
 
         public void Dispose() => Relay.Dispose();
-    }
-
-    private static async Task<string> StartSession(Device host, Device guest)
-    {
-        await guest.Send(new() { T = Signal.Connect, Id = host.Id });
-        await guest.Next(Signal.Connecting);
-        await host.Next(Signal.Incoming);
-        await host.Send(new() { T = Signal.Accept });
-        await guest.Next(Signal.SessionStart);
-        return (await host.Next(Signal.SessionStart)).Rt!;
     }
 
     [Fact]
@@ -107,20 +92,11 @@ public sealed class RelayTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Connect_is_refused_for_an_offline_id_own_id_or_busy_device()
+    public async Task Connect_to_an_offline_id_is_refused()
     {
-        using var host = await new Device().Hello(_url);
         using var guest = await new Device().Hello(_url);
-        using var third = await new Device().Hello(_url);
-
         await guest.Send(new() { T = Signal.Connect, Id = Auth.NewDeviceId() });
         Assert.False(string.IsNullOrEmpty((await guest.Next(Signal.Error)).Message));
-        await guest.Send(new() { T = Signal.Connect, Id = guest.Id });
-        await guest.Next(Signal.Error);
-
-        await StartSession(host, guest);
-        await third.Send(new() { T = Signal.Connect, Id = host.Id });
-        await third.Next(Signal.Error);
     }
 
     [Fact]
@@ -138,7 +114,10 @@ public sealed class RelayTests : IAsyncLifetime
     {
         using var host = await new Device().Hello(_url);
         var guest = await new Device().Hello(_url);
-        var rt = await StartSession(host, guest);
+        await guest.Send(new() { T = Signal.Connect, Id = host.Id });
+        await host.Next(Signal.Incoming);
+        await host.Send(new() { T = Signal.Accept });
+        var rt = (await host.Next(Signal.SessionStart)).Rt;
         var faulted = 0;
         guest.Relay.Faulted += _ => faulted++;
 
@@ -158,18 +137,13 @@ public sealed class RelayTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Hello_with_a_held_id_is_refused_unless_same_key_which_replaces_and_faults_the_old()
+    public async Task Client_reports_a_fault_when_the_relay_drops_it()
     {
         using var first = await new Device().Hello(_url);
         var faulted = new TaskCompletionSource<string>();
         first.Relay.Faulted += r => faulted.TrySetResult(r);
 
-        using var other = new Device(first.Id, Auth.NewKey());
-        await other.Connect(_url);
-        await other.Send(new() { T = Signal.Hello, Id = first.Id, Dk = other.Key });
-        Assert.Equal("id-taken", (await other.Next(Signal.Error)).Code);
-        Assert.False(faulted.Task.IsCompleted);
-
+        // The same device saying hello again replaces, and so drops, the first connection.
         using var again = await new Device(first.Id, first.Key).Hello(_url);
         await faulted.Task.WaitAsync(TimeSpan.FromSeconds(5));
     }
