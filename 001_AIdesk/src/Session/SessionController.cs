@@ -79,12 +79,12 @@ public sealed class SessionController : IDisposable
 
     private void SendScreen(byte[] bgra, int w, int h)
     {
-        BitmapSource src = BitmapSource.Create(w, h, 96, 96, PixelFormats.Bgr32, null, bgra, w * 4);
+        BitmapSource? src = null;   // made only where a scale or the JPEG needs it: it copies the whole frame
         int max = _maxWidth;
         if (max > 0 && w > max)
         {
             double scale = (double)max / w;
-            src = new TransformedBitmap(src, new ScaleTransform(scale, scale));
+            src = new TransformedBitmap(BitmapSource.Create(w, h, 96, 96, PixelFormats.Bgr32, null, bgra, w * 4), new ScaleTransform(scale, scale));
             (w, h) = (src.PixelWidth, src.PixelHeight);
             bgra = new byte[w * h * 4];
             src.CopyPixels(bgra, w * 4, 0);
@@ -96,7 +96,7 @@ public sealed class SessionController : IDisposable
             return;
         }
         var jpeg = new JpegBitmapEncoder { QualityLevel = 70 };
-        jpeg.Frames.Add(BitmapFrame.Create(src));
+        jpeg.Frames.Add(BitmapFrame.Create(src ?? BitmapSource.Create(w, h, 96, 96, PixelFormats.Bgr32, null, bgra, w * 4)));
         using var ms = new MemoryStream();
         jpeg.Save(ms);
         Send(Payload.Frame(PayloadKind.Screen, ms.ToArray()), frame: true).Wait();   // the relay's pace sets the frame rate
