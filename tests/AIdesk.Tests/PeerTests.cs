@@ -15,7 +15,7 @@ public sealed class PeerTests
         using var guest = new WebRtcPeer(false, m => host.HandleSignalAsync(m));
         host = new WebRtcPeer(true, m => guest.HandleSignalAsync(m));
         TaskCompletionSource hostOpen = new(), guestOpen = new(), hostVideo = new(), guestVideo = new(), guestClosed = new();
-        var frame = new TaskCompletionSource<(byte[] Px, int W, int H)>();
+        var frames = Channel.CreateUnbounded<(byte[] Px, int W, int H)>();
         var atHost = Channel.CreateUnbounded<byte[]>();
         var atGuest = Channel.CreateUnbounded<byte[]>();
         host.ChannelsOpen += () => hostOpen.TrySetResult();
@@ -25,7 +25,7 @@ public sealed class PeerTests
         guest.Closed += () => guestClosed.TrySetResult();
         host.PayloadReceived += p => atHost.Writer.TryWrite(p);
         guest.PayloadReceived += p => atGuest.Writer.TryWrite(p);
-        guest.DecodedFrameReceived += (px, w, h, stride, _) => frame.TrySetResult((px, w, h));
+        guest.DecodedFrameReceived += (px, w, h, stride, _) => frames.Writer.TryWrite((px, w, h));
 
         guest.Start();   // as in the app, the guest's peer exists before the host's offer reaches it
         host.Start();
@@ -41,9 +41,12 @@ public sealed class PeerTests
 
         var bgra = Enumerable.Range(0, 4 * 3 * 4).Select(i => (byte)i).ToArray();   // 4×3 BGRA
         host.SendRawFrame(bgra, 4, 3);
-        var (px, w, h) = await frame.Task.WaitAsync(Wait);
+        var (px, w, h) = await frames.Reader.ReadAsync().AsTask().WaitAsync(Wait);
         Assert.Equal((4, 3), (w, h));
         Assert.Equal(bgra, px);
+        guest.ResetEncoder();   // a rebuilt encoder still hands on the remote video
+        host.SendRawFrame(bgra, 4, 3);
+        Assert.Equal(bgra, (await frames.Reader.ReadAsync().AsTask().WaitAsync(Wait)).Px);
 
         host.Dispose();
         await guestClosed.Task.WaitAsync(Wait);

@@ -595,9 +595,9 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
         => Chat.Add(new ChatLine(text, false, DateTime.Now.ToString("HH:mm"), true));
 
     /// <summary>
-    /// Keeps only digit characters, e.g. "12 34-56789" becomes "123456789".
+    /// Keeps only digit characters as ASCII digits, e.g. "12 34-56789" or "١٢٣٤٥٦٧٨٩" becomes "123456789".
     /// </summary>
-    private static string DigitsOnly(string s) => new(s.Where(char.IsDigit).ToArray());
+    private static string DigitsOnly(string s) => new(s.Where(char.IsDigit).Select(c => (char)('0' + (int)char.GetNumericValue(c))).ToArray());
 
     /// <summary>
     /// Groups exactly 9 characters as 3-3-3, e.g. "123456789" becomes "123 456 789". Any other
@@ -623,6 +623,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
         try { _presenceTimer.Stop(); } catch { }
         try { if (_session != null) _relay.SendSignalAsync(new SignalMessage { T = "bye" }).Wait(500); } catch { }
         try { _session?.Dispose(); } catch { }
+        try { _p2p?.Dispose(); } catch { }
         try { _relay.CloseAsync().Wait(1500); } catch { }
         try { _relay.Dispose(); } catch { }
     }
