@@ -59,7 +59,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
     /// The value 0 means no limit for "عالية". Only the guest sends it, since quality applies to
     /// the stream it receives.
     /// </summary>
-    private void PushQuality() { if (_session == null || !IsGuest) return; int mp = _selectedQuality == "متوسطة" ? 1536 : (_selectedQuality == "منخفضة" ? 1024 : 0); _session.SendQuality(false, mp); }
+    private void PushQuality() { if (_session == null || !IsGuest) return; int maxWidth = _selectedQuality == "متوسطة" ? 1536 : (_selectedQuality == "منخفضة" ? 1024 : 0); _session.SendQuality(false, maxWidth); }
     private BitmapSource? _remoteFrame;              // snapshot الصورة البعيدة
     private bool _permMouse;
     private bool _permKeyboard;
@@ -262,8 +262,8 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
             // resized. Max(1, …) avoids dividing by zero.
             var scale = Math.Min(1.0, 400.0 / Math.Max(1, frame.PixelWidth));
             BitmapSource small = scale < 1 ? new TransformedBitmap(frame, new System.Windows.Media.ScaleTransform(scale, scale)) : frame;
-            var enc = new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = 70 };
-            enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(small));
+            var enc = new JpegBitmapEncoder { QualityLevel = 70 };
+            enc.Frames.Add(BitmapFrame.Create(small));
             using (var fs = System.IO.File.Create(path)) enc.Save(fs);
             var item = Recents.FirstOrDefault(x => x.Id == id);
             // The thumbnail is linked and persisted only if the device is still in Recents.
